@@ -1,0 +1,14 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+
+namespace Match3D.RebornLauncher
+{
+    /// <summary>
+    /// Carries a Lang.T message, as thrown when the release is older.
+    /// </summary>
+    sealed class Shown : IOException { internal Shown(string message, Exception inner = null) : base(message, inner) { } }
+}
