@@ -44,7 +44,8 @@ namespace Match3D.RebornLauncher.Tests
         /// </summary>
         private void Pause(Engine engine, Release release, List<Entry> missing, Entry entry, int after)
         {
-            server.Stall(Blobs + entry.h + (entry.z > 0 ? ".gz" : ""), after);
+            var blob = entry.h + (entry.z > 0 ? ".gz" : "");
+            server.Stall(Blobs + blob, after);
             using (var pause = new CancellationTokenSource())
             {
                 var run = Task.Run(() => engine.Download(release, missing, pause.Token));
@@ -53,7 +54,7 @@ namespace Match3D.RebornLauncher.Tests
                 Assert.ThrowsAny<OperationCanceledException>(() => run.GetAwaiter().GetResult());
             }
             server.Unstall();
-            var part = Path.Combine(dir, ".launcher", "dl", entry.h + (entry.z > 0 ? ".gz" : "") + ".part");
+            var part = Path.Combine(dir, ".launcher", "dl", blob + ".part");
             Assert.Equal(after, new FileInfo(part).Length);
         }
 
