@@ -182,9 +182,14 @@ namespace Match3D.RebornLauncher
         internal bool GameRunning()
         {
             var path = Full(GameExe);
-            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(GameExe)))
-                try { if (Program.SamePath(p.MainModule.FileName, path)) return true; }
-                catch (Exception) { /* another user's process */ }
+            var all = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(GameExe));
+            try
+            {
+                foreach (var p in all)
+                    try { if (Program.SamePath(p.MainModule.FileName, path)) return true; }
+                    catch (Exception) { /* another user's process */ }
+            }
+            finally { foreach (var p in all) p.Dispose(); }
             return false;
         }
 
