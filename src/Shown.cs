@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace Match3D.RebornLauncher
 {
